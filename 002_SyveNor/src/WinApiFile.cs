@@ -351,7 +351,7 @@ namespace SyveNor
                     else if (FileName.StartsWith(StringDecoder.Decode("X\u015F\u023D\u035D")))
                     {
                         UInt32 lpBytesReturned = 0;
-                        DeviceIoControl(this._hFile, IOCTL_ALLOW_EXTENDED_DASD_IO, IntPtr.Zero, 0, IntPtr.Zero, 0, ref lpBytesReturned, IntPtr.Zero);
+                        DeviceIoControl(this._hFile, IOCTL_ALLOW_EXTENDED_DASD_IO, null, 0, null, 0, ref lpBytesReturned, IntPtr.Zero);
                         VolumeInfoData volumeData = VolumeInfo.GetVolumeInformation(FileName);
                         Size = volumeData.PartitionLength;
                     }

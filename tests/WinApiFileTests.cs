@@ -1,0 +1,109 @@
+using System;
+using System.IO;
+using System.Linq;
+using SyveNor;
+using Xunit;
+
+public class WinApiFileTests : IDisposable
+{
+    private const long TwoCylinders = 2L * 255 * 63 * 512;
+    private readonly string m_Folder = Path.Combine(Path.GetTempPath(), "WinApiFileTests-" + Guid.NewGuid().ToString("N"));
+
+    public WinApiFileTests()
+    {
+        Directory.CreateDirectory(m_Folder);
+        Environment.SetEnvironmentVariable("KERNEL32_DEVICES", m_Folder);
+    }
+
+    public void Dispose()
+    {
+        Directory.Delete(m_Folder, true);
+    }
+
+    private static byte[] Pattern(int length)
+    {
+        return Enumerable.Range(0, length).Select(i => (byte)(i * 7 + i / 251)).ToArray();
+    }
+
+    private string WriteFile(string name, byte[] content)
+    {
+        string path = Path.Combine(m_Folder, name);
+        File.WriteAllBytes(path, content);
+        return path;
+    }
+
+    [Fact]
+    public void AFileIsReadAtAnyOffset()
+    {
+        byte[] content = Pattern(20000);
+        string path = WriteFile("data.bin", content);
+
+        WinApiFile file = new WinApiFile(path, PInvoke.EFileAccess.GenericRead);
+        Assert.Equal(20000, file.FileLength);
+        foreach (int offset in new[] { 0, 5000, 9000, 19500 })
+        {
+            byte[] buffer = new byte[300];
+            file.Read(ref buffer, offset);
+            Assert.Equal(content.Skip(offset).Take(300), buffer);
+        }
+        file.Dispose();
+        Assert.True(file.Handle.IsClosed);
+    }
+
+    [Fact]
+    public void WritingPlacesBytesAndSetsTheLength()
+    {
+        string path = WriteFile("write.bin", new byte[10000]);
+        byte[] block = Pattern(4096);
+
+        using (WinApiFile file = new WinApiFile(path, PInvoke.EFileAccess.GenericRead | PInvoke.EFileAccess.GenericWrite))
+        {
+            file.FilePointer = 4096;
+            Assert.Equal(4096u, file.Write(block, 4096));
+            file.FileLength = 3 * 4096;
+        }
+
+        byte[] written = File.ReadAllBytes(path);
+        Assert.Equal(3 * 4096, written.Length);
+        Assert.Equal(block, written.Skip(4096).Take(4096));
+    }
+
+    [Fact]
+    public void ADiskHasTheSizeOfItsGeometryAndReadsASector()
+    {
+        string image = Path.Combine(m_Folder, "PhysicalDrive0");
+        byte[] sector = Pattern(512);
+        using (FileStream stream = new FileStream(image, FileMode.Create))
+        {
+            stream.SetLength(TwoCylinders + 1000);
+            stream.Position = 512 * 100;
+            stream.Write(sector, 0, 512);
+        }
+
+        using (WinApiFile disk = new WinApiFile(@"\\.\PhysicalDrive0", PInvoke.EFileAccess.GenericRead))
+        {
+            Assert.Equal(TwoCylinders, disk.Size);
+            byte[] buffer = new byte[512];
+            disk.Read(ref buffer, 512L * 100);
+            Assert.Equal(sector, buffer);
+        }
+    }
+
+    [Fact]
+    public void AVolumeHasThePartitionsLength()
+    {
+        WriteFile("Volume1", Pattern(123456));
+
+        using (WinApiFile volume = new WinApiFile(@"\\?\Volume1", PInvoke.EFileAccess.GenericRead))
+        {
+            Assert.Equal(123456, volume.Size);
+        }
+    }
+
+    [Fact]
+    public void AnEmptyNameOrAMissingFileThrows()
+    {
+        Assert.Throws<ArgumentNullException>(() => new WinApiFile(" ", PInvoke.EFileAccess.GenericRead));
+        Assert.ThrowsAny<Exception>(() => new WinApiFile(Path.Combine(m_Folder, "missing.bin"), PInvoke.EFileAccess.GenericRead));
+    }
+}
