@@ -106,4 +106,34 @@ public class WinApiFileTests : IDisposable
         Assert.Throws<ArgumentNullException>(() => new WinApiFile(" ", PInvoke.EFileAccess.GenericRead));
         Assert.ThrowsAny<Exception>(() => new WinApiFile(Path.Combine(m_Folder, "missing.bin"), PInvoke.EFileAccess.GenericRead));
     }
+
+    [Fact]
+    public void ReadsInAFixedOrderReturnTheBytesWritten()
+    {
+        byte[] content = Pattern(100000);
+        string path = WriteFile("reads.bin", content);
+        byte[] disk = Pattern((int)TwoCylinders);
+        WriteFile("PhysicalDrive1", disk);
+
+        using (WinApiFile file = new WinApiFile(path, PInvoke.EFileAccess.GenericRead))
+        {
+            AssertReads(file, content, new long[] { 0, 512, 12388, 512, 100, 256, 5000, 1000, 5100, 100, 98000, 999, 40960, 4096 });
+        }
+        using (WinApiFile device = new WinApiFile(@"\\.\PhysicalDrive1", PInvoke.EFileAccess.GenericRead))
+        {
+            long size = device.Size;
+            AssertReads(device, disk, new long[] { size - 512, 256, size - 873, 256, size - 2000, 256, 0, 512, 12388, 512, size - 20000, 4096 });
+        }
+    }
+
+    private static void AssertReads(WinApiFile file, byte[] content, long[] offsetsAndLengths)
+    {
+        for (int i = 0; i < offsetsAndLengths.Length; i += 2)
+        {
+            long offset = offsetsAndLengths[i];
+            byte[] buffer = new byte[offsetsAndLengths[i + 1]];
+            file.Read(ref buffer, offset);
+            Assert.True(content.Skip((int)offset).Take(buffer.Length).SequenceEqual(buffer), "read at " + offset);
+        }
+    }
 }

@@ -490,7 +490,7 @@ namespace SyveNor
                     long realPrtPos = FilePointer;
                     FilePointer = m_Size - m_Cache.Length / 2;
                     offset = (int)(realPrtPos - FilePointer);
-                    maxReadBytes = m_Cache.Length / 2;
+                    maxReadBytes = m_Cache.Length / 2 + m_pointerOffset;
                     if(offset < 0)
                     {
                         FilePointer = m_Size - m_Cache.Length;
@@ -516,8 +516,8 @@ namespace SyveNor
             var copyCount = Math.Min(m_Cache.Length - offset, buffer.Length);
             copyCount = Math.Min(copyCount, (int)xBytes);
             Buffer.BlockCopy(this.m_Cache, offset, buffer, 0, copyCount);
-            FilePointer += copyCount;
             m_CachePosition = m_RoundedOffset;
+            FilePointer += copyCount;
             long tCache = cbToRead - (m_Cache.Length - lpNumberOfBytesRead);
             if (tCache > 0 && FilePointer != m_Size && m_Size > 0)
             {
