@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 
 namespace SyveNor
 {
@@ -12,7 +11,6 @@ namespace SyveNor
             GenericWrite = 0x40000000,
         }
 
-        [StructLayout(LayoutKind.Sequential)]
         public struct DISK_GEOMETRY
         {
             public Int64 Cylinders;
