@@ -58,14 +58,18 @@ public class WinApiFileTests : IDisposable
 
         using (WinApiFile file = new WinApiFile(path, PInvoke.EFileAccess.GenericRead | PInvoke.EFileAccess.GenericWrite))
         {
-            file.FilePointer = 4096;
+            byte[] read = new byte[4096];
+            file.Read(ref read, 512L);
+            file.FilePointer = 512;
             Assert.Equal(4096u, file.Write(block, 4096));
-            file.FileLength = 3 * 4096;
+            file.Read(ref read, 512L);
+            Assert.Equal(block, read);
+            file.FileLength = 3 * 4096 + 100;
         }
 
         byte[] written = File.ReadAllBytes(path);
-        Assert.Equal(3 * 4096, written.Length);
-        Assert.Equal(block, written.Skip(4096).Take(4096));
+        Assert.Equal(3 * 4096 + 100, written.Length);
+        Assert.Equal(block, written.Skip(512).Take(4096));
     }
 
     [Fact]
@@ -105,6 +109,10 @@ public class WinApiFileTests : IDisposable
     {
         Assert.Throws<ArgumentNullException>(() => new WinApiFile(" ", PInvoke.EFileAccess.GenericRead));
         Assert.ThrowsAny<Exception>(() => new WinApiFile(Path.Combine(m_Folder, "missing.bin"), PInvoke.EFileAccess.GenericRead));
+
+        WinApiFile file = new WinApiFile(WriteFile("named.bin", new byte[10]), PInvoke.EFileAccess.GenericRead);
+        file.FileName = "";
+        Assert.False(file.IsOpen);
     }
 
     [Fact]
@@ -122,7 +130,7 @@ public class WinApiFileTests : IDisposable
         using (WinApiFile device = new WinApiFile(@"\\.\PhysicalDrive1", PInvoke.EFileAccess.GenericRead))
         {
             long size = device.Size;
-            AssertReads(device, disk, new long[] { size - 512, 256, size - 873, 256, size - 2000, 256, 0, 512, 12388, 512, size - 20000, 4096 });
+            AssertReads(device, disk, new long[] { size - 512, 256, size - 873, 256, size - 2000, 256, 0, 512, 12388, 512, size - 20000, 4096, 0, 1048576, 100, 300 });
         }
     }
 

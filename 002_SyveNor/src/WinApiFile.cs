@@ -120,7 +120,7 @@ namespace SyveNor
 
         // CopyrightInfo:
         //		copyright information of the file system on the volume
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 34, ArraySubType = UnmanagedType.ByValTStr)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 34)]
         private string CopyrightInfo;
 
         // AbstractInfo:
@@ -259,7 +259,7 @@ namespace SyveNor
             {
                 _sFileName = ((value == null) ? "" : value).Trim();
                 if (_sFileName.Length == 0)
-                    WindowsNativeAPI.CloseHandle(_hFile);
+                    Close();
             }
             get { return _sFileName; }
         }
@@ -286,6 +286,9 @@ namespace SyveNor
                 else
                 {
                     this.FilePointer = value;
+                    Int32 liHighOrderBits = 0;
+                    WindowsNativeAPI.SetFilePointer(this._hFile, (int)m_pointerOffset, out liHighOrderBits, MoveMethod.FILE_CURRENT);
+                    m_pointerOffset = 0;
                     bool tf = SetEndOfFile(this._hFile);
                     if (tf == false)
                     {
@@ -336,6 +339,7 @@ namespace SyveNor
             else
             {
                 {
+                    Close();
                     this._hFile = WindowsNativeAPI.CreateFile((string)_sFileName, fDesiredAccess, fShareMode, IntPtr.Zero, fCreationDisposition, fFlagsAndAttributes, IntPtr.Zero);
                     if (this._hFile.IsInvalid)
                     {
@@ -459,6 +463,7 @@ namespace SyveNor
                 if (cbToRead < 1024*1024)
                 {
                     this.m_Cache = new byte[cbToRead + 2 * m_Granuality];
+                    m_CachePosition = -1;
                 }
             }
             if ((FilePointer >= Size && Size > 0) || (FilePointer >= FileLength && FileLength > 0))
@@ -529,12 +534,16 @@ namespace SyveNor
         public uint Write(byte[] buffer, uint cbToWrite)
         {
             uint lpNumberOfBytesWritten = 0;
+            long lFilePointer = FilePointer;
+            Int32 liHighOrderBits = 0;
+            WindowsNativeAPI.SetFilePointer(this._hFile, (int)m_pointerOffset, out liHighOrderBits, MoveMethod.FILE_CURRENT);
+            m_CachePosition = -1;
             if (WindowsNativeAPI.WriteFile(this._hFile, buffer, cbToWrite, ref lpNumberOfBytesWritten, IntPtr.Zero) == false)
             {
                 ThrowLastWin32Err();
             }
             else
-                return lpNumberOfBytesWritten;
+                FilePointer = lFilePointer + lpNumberOfBytesWritten;
             return lpNumberOfBytesWritten;
         }
 

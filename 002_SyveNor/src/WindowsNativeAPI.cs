@@ -19,9 +19,6 @@ namespace SyveNor
             IntPtr hTemplateFile);
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        public static extern bool CloseHandle(SafeFileHandle hObject);
-
-        [DllImport("kernel32.dll", SetLastError = true)]
         public static extern bool GetFileSizeEx(SafeFileHandle hFile, out Int64 lpFileSize);
 
         [DllImport("kernel32.dll", SetLastError = true)]

@@ -137,13 +137,6 @@ HANDLE CreateFileW(const uint16_t *lpFileName, DWORD dwDesiredAccess, DWORD dwSh
     return (HANDLE)(intptr_t)fd;
 }
 
-BOOL CloseHandle(HANDLE hObject)
-{
-    if (close(fd_of(hObject)) != 0)
-        return fail(win32_error(errno));
-    return 1;
-}
-
 BOOL GetFileSizeEx(HANDLE hFile, int64_t *lpFileSize)
 {
     struct stat st;
