@@ -272,11 +272,11 @@ namespace SyveNor
                     return 0;
                 else
                 {
-                    Int64 currFilePtr;
-                    bool tf = WindowsNativeAPI.GetFileSizeEx(this._hFile, out currFilePtr);
+                    Int64 fileSize;
+                    bool tf = WindowsNativeAPI.GetFileSizeEx(this._hFile, out fileSize);
                     if (tf == false)
                         return -1;
-                    return currFilePtr;
+                    return fileSize;
                 }
             }
             set
@@ -376,7 +376,7 @@ namespace SyveNor
         #region File Position
         private long m_RoundedOffset;
         private long m_pointerOffset;
-        private long m_PrevousFilePointer;
+        private long m_PreviousFilePointer;
         private int m_SearchAdjustmen;
         private long m_Size;
         private long m_CachePosition;
@@ -401,8 +401,8 @@ namespace SyveNor
                 if (_hFile != null)
                 {
                     uint lowOrderPtr = WindowsNativeAPI.SetFilePointer(_hFile, 0, out highOrderPtr, MoveMethod.FILE_CURRENT);
-                    long llonRtn = (long)highOrderPtr << 32; // 1来自于高位，而 lowOrderPtr 是 32位
-                    return lowOrderPtr + llonRtn + m_pointerOffset;
+                    long highOrderOffset = (long)highOrderPtr << 32; // 1来自于高位，而 lowOrderPtr 是 32位
+                    return lowOrderPtr + highOrderOffset + m_pointerOffset;
                 }
                 return 0;
             }
@@ -410,7 +410,7 @@ namespace SyveNor
             {
                 if (_hFile == null)
                     return;
-                m_RoundedOffset = value / m_Granuality * m_Granuality;
+                m_RoundedOffset = value / m_Granularity * m_Granularity;
                 m_pointerOffset = value - m_RoundedOffset;
                 var liSetPtr = m_RoundedOffset;
                 int liLowOrderBits = (int)(liSetPtr & 0xffffffff); //偏移量低32位
@@ -453,7 +453,7 @@ namespace SyveNor
 
         private object lockObject = new object();
 
-    private uint m_Granuality = 4096;
+    private uint m_Granularity = 4096;
     private byte[] m_Cache = new byte[0];
 
         public uint Read(ref byte[] buffer, uint cbToRead)
@@ -462,25 +462,25 @@ namespace SyveNor
             {
                 if (cbToRead < 1024*1024)
                 {
-                    this.m_Cache = new byte[cbToRead + 2 * m_Granuality];
+                    this.m_Cache = new byte[cbToRead + 2 * m_Granularity];
                     m_CachePosition = -1;
                 }
             }
             if ((FilePointer >= Size && Size > 0) || (FilePointer >= FileLength && FileLength > 0))
                 return 0;
-            cbToRead = ((cbToRead - 1) / m_Granuality) * m_Granuality + m_Granuality;
+            cbToRead = ((cbToRead - 1) / m_Granularity) * m_Granularity + m_Granularity;
             if ((m_CachePosition == m_RoundedOffset) && ((m_pointerOffset + buffer.Length <= this.m_Cache.Length)))
             {
                 Buffer.BlockCopy(this.m_Cache, (int)m_pointerOffset, buffer, 0, buffer.Length);
                 FilePointer += buffer.Length;
                 return (uint)(Math.Min(cbToRead, buffer.Length));
             }
-            if (this.m_Cache.Length < cbToRead + 2 * m_Granuality)
-                this.m_Cache = new byte[cbToRead + 2 * m_Granuality];
+            if (this.m_Cache.Length < cbToRead + 2 * m_Granularity)
+                this.m_Cache = new byte[cbToRead + 2 * m_Granularity];
             uint lpNumberOfBytesRead = 0;    // Number of bytes read with ReadFile
-            m_PrevousFilePointer = FilePointer;
+            m_PreviousFilePointer = FilePointer;
             long maxReadBytes = m_Cache.Length;
-            long xBytes = m_Cache.Length;
+            long maxCopyBytes = m_Cache.Length;
             int offset = 0;
             if (m_Size > 0)
             {
@@ -491,15 +491,15 @@ namespace SyveNor
                     {
                         this.m_Cache = new byte[cbToRead * 2];
                     }
-                    xBytes = maxReadBytes;
-                    long realPrtPos = FilePointer;
+                    maxCopyBytes = maxReadBytes;
+                    long realPtrPos = FilePointer;
                     FilePointer = m_Size - m_Cache.Length / 2;
-                    offset = (int)(realPrtPos - FilePointer);
+                    offset = (int)(realPtrPos - FilePointer);
                     maxReadBytes = m_Cache.Length / 2 + m_pointerOffset;
                     if(offset < 0)
                     {
                         FilePointer = m_Size - m_Cache.Length;
-                        offset = (int)(realPrtPos - FilePointer);
+                        offset = (int)(realPtrPos - FilePointer);
                         maxReadBytes = m_Cache.Length;
                         buffer = new byte[m_Size - FilePointer - (int)m_pointerOffset - offset];
                         cbToRead = (uint)buffer.Length;
@@ -519,7 +519,7 @@ namespace SyveNor
             }
             offset = (int)m_pointerOffset + offset;
             var copyCount = Math.Min(m_Cache.Length - offset, buffer.Length);
-            copyCount = Math.Min(copyCount, (int)xBytes);
+            copyCount = Math.Min(copyCount, (int)maxCopyBytes);
             Buffer.BlockCopy(this.m_Cache, offset, buffer, 0, copyCount);
             m_CachePosition = m_RoundedOffset;
             FilePointer += copyCount;

@@ -60,13 +60,13 @@ namespace Common_Globalization
                                     {
                                         if (!thisLine.StartsWith(StringDecoder.Decode("\"")))
                                         {
-                                            string[] s2 = thisLine.Split('|');
-                                            if (s2.Length > 1)
+                                            string[] lineParts = thisLine.Split('|');
+                                            if (lineParts.Length > 1)
                                             {
-                                                string ID = s2[0].Trim();
+                                                string ID = lineParts[0].Trim();
                                                 if(m_LocalizedStrings[c.Name].ContainsKey(ID) == false)
                                                 {
-                                                    m_LocalizedStrings[c.Name].Add(ID, s2[1]);
+                                                    m_LocalizedStrings[c.Name].Add(ID, lineParts[1]);
                                                 }
                                             }
                                         }
