@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
-using SyveNor;
-using System.Threading;
 
 public class StringDecoder
 {
@@ -145,7 +143,7 @@ namespace SyveNor
         public const UInt32 SE_PRIVILEGE_ENABLED_BY_DEFAULT = 0x00000001;
         public const UInt32 SE_PRIVILEGE_ENABLED = 0x00000002;
         public const UInt32 SE_PRIVILEGE_REMOVED = 0x00000004;
-        public const UInt32 SE_PRIVILEGE_USED_FOR_ACCESS = (UInt32)(0x80000000);
+        public const UInt32 SE_PRIVILEGE_USED_FOR_ACCESS = 0x80000000;
 
         private const string PHYSICAL_DRIVE_SIG = @"\\.\";
         private const string VOLUME_SIG = @"\\?\";
@@ -338,27 +336,25 @@ namespace SyveNor
                 throw new ArgumentNullException("文件名不能为空");
             else
             {
+                Close();
+                this._hFile = WindowsNativeAPI.CreateFile(_sFileName, fDesiredAccess, fShareMode, IntPtr.Zero, fCreationDisposition, fFlagsAndAttributes, IntPtr.Zero);
+                if (this._hFile.IsInvalid)
                 {
-                    Close();
-                    this._hFile = WindowsNativeAPI.CreateFile((string)_sFileName, fDesiredAccess, fShareMode, IntPtr.Zero, fCreationDisposition, fFlagsAndAttributes, IntPtr.Zero);
-                    if (this._hFile.IsInvalid)
-                    {
-                        this._hFile = null;
-                        ThrowLastWin32Err();
-                    }
-                    _fDisposed = false;
-                    if (FileName.StartsWith(StringDecoder.Decode("X\u015F\u022C\u035D")))
-                    {
-                        PInvoke.DISK_GEOMETRY pdg;
-                        Size = VolumeInfo.DiskGeometry(_hFile, out pdg);
-                    }
-                    else if (FileName.StartsWith(StringDecoder.Decode("X\u015F\u023D\u035D")))
-                    {
-                        UInt32 lpBytesReturned = 0;
-                        DeviceIoControl(this._hFile, IOCTL_ALLOW_EXTENDED_DASD_IO, null, 0, null, 0, ref lpBytesReturned, IntPtr.Zero);
-                        VolumeInfoData volumeData = VolumeInfo.GetVolumeInformation(FileName);
-                        Size = volumeData.PartitionLength;
-                    }
+                    this._hFile = null;
+                    ThrowLastWin32Err();
+                }
+                _fDisposed = false;
+                if (FileName.StartsWith(StringDecoder.Decode("X\u015F\u022C\u035D")))
+                {
+                    PInvoke.DISK_GEOMETRY pdg;
+                    Size = VolumeInfo.DiskGeometry(_hFile, out pdg);
+                }
+                else if (FileName.StartsWith(StringDecoder.Decode("X\u015F\u023D\u035D")))
+                {
+                    UInt32 lpBytesReturned = 0;
+                    DeviceIoControl(this._hFile, IOCTL_ALLOW_EXTENDED_DASD_IO, null, 0, null, 0, ref lpBytesReturned, IntPtr.Zero);
+                    VolumeInfoData volumeData = VolumeInfo.GetVolumeInformation(FileName);
+                    Size = volumeData.PartitionLength;
                 }
             }
         }
@@ -412,9 +408,8 @@ namespace SyveNor
                     return;
                 m_RoundedOffset = value / m_Granularity * m_Granularity;
                 m_pointerOffset = value - m_RoundedOffset;
-                var liSetPtr = m_RoundedOffset;
-                int liLowOrderBits = (int)(liSetPtr & 0xffffffff); //偏移量低32位
-                int liHighOrderBits = (int)((liSetPtr >> 32) & 0xffffffff);// 偏移量高32位
+                int liLowOrderBits = (int)(m_RoundedOffset & 0xffffffff); //偏移量低32位
+                int liHighOrderBits = (int)((m_RoundedOffset >> 32) & 0xffffffff);// 偏移量高32位
 
                 /*
                   参数如下
@@ -512,8 +507,8 @@ namespace SyveNor
                     }
                 }
             }
-            int ret = Convert.ToInt32(WindowsNativeAPI.ReadFile(this._hFile, this.m_Cache, (uint)maxReadBytes, ref lpNumberOfBytesRead, IntPtr.Zero));
-            if (ret == 0)
+            bool ret = WindowsNativeAPI.ReadFile(this._hFile, this.m_Cache, (uint)maxReadBytes, ref lpNumberOfBytesRead, IntPtr.Zero);
+            if (ret == false)
             {
                 ThrowLastWin32Err();
             }

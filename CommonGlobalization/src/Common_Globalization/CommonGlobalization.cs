@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using System.IO;
-using System.Resources;
 using System.Globalization;
 using System.Threading;
 
@@ -22,7 +21,7 @@ namespace Common_Globalization
         {
             try
             {
-                CultureInfo CC = new CultureInfo(DefaultCulture);
+                new CultureInfo(DefaultCulture);
                 m_CultureDefault = DefaultCulture;
             }
             catch (Exception)
@@ -202,7 +201,7 @@ namespace Common_Globalization
                 if (Key.StartsWith(StringDecoder.Decode("?\u0123\u022c")))
                 {
                     int iLoc = Key.LastIndexOf(StringDecoder.Decode(".\u012f\u023f"));
-                    if ((iLoc > 0) && (iLoc > 0))
+                    if (iLoc > 0)
                     {
                         Key = Key.Substring(iLoc + 3);
                     }
